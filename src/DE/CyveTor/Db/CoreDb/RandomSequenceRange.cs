@@ -1,0 +1,5 @@
+namespace CyveTor.Db.CoreDb;
+
+public record RandomSequenceRange(RandomSequence From, RandomSequence To)
+{
+}

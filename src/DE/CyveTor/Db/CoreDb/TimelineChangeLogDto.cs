@@ -1,0 +1,6 @@
+namespace CyveTor.Db.CoreDb;
+
+public class TimelineChangeLogDto
+{
+    public string ChangeLogKey { get; set; }
+}
