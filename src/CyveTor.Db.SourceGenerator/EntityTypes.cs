@@ -1,7 +1,7 @@
 public static class EntityTypes
 {
-    public static readonly string Activity = "activity";
-    public static readonly string Group = "group";
-    public static readonly string GroupList = "groupList";
-    public static readonly string Folder = "folder";
+    public const string Activity = "activity";
+    public const string Group = "group";
+    public const string GroupList = "groupList";
+    public const string Folder = "folder";
 }

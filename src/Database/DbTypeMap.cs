@@ -34,7 +34,7 @@ public static class DbTypeMap
     /// .NET type of interest.
     /// </param>
     /// <returns></returns>
-    public static DbType? GetDbType(Type? type)
+    public static DbType? GetDbType(this Type? type)
     {
         return type is not null ? TypeMap[type] : null;
     }

@@ -46,7 +46,7 @@ public class TableList
             if (new Version(registryVersion.Major, registryVersion.Minor) != new Version(1, 0))
                 throw new NotSupportedException($"Unsupported database table version {registryVersion}.");
 
-            DatabaseRegistryEntry GetLatestVersion()
+            DatabaseVersionRow GetLatestVersion()
             {
                 return databaseRegistryEntries.GetLatestVersion(databaseName);
             }

@@ -13,7 +13,7 @@ public static class SqliteDatabase
         oldPassword = oldPassword == "" ? null : oldPassword;
         newPassword = newPassword == "" ? null : newPassword;
 
-        using (var connection = new SqliteConnection("DataSource=" + databasePath))
+        using (var connection = new SqliteConnection("DataSource=" + databasePath + ";Pooling=False"))
         {
             await connection.OpenAsync(oldPassword, checkPassword: true, cancellationToken).ConfigureAwait(false);
 
@@ -62,7 +62,7 @@ public static class SqliteDatabase
             throw new InvalidOperationException($"File {path} already exists.");
         }
 
-        using (var connection = new SqliteConnection("DataSource=" + path + ";Mode=ReadWriteCreate"))
+        using (var connection = new SqliteConnection("DataSource=" + path + ";Mode=ReadWriteCreate;Pooling=False"))
         await connection.OpenAsync(password, checkPassword: false, cancellationToken).ConfigureAwait(false);
         return path;
     }

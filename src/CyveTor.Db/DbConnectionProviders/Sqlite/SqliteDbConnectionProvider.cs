@@ -20,7 +20,7 @@ public class SqliteDbConnectionProvider : IDbConnectionProvider, IDbMigrationSou
 
     private string CreateConnectionString(string databasePath)
     {
-        return $"Data Source={databasePath};Mode=ReadWrite";
+        return $"Data Source={databasePath};Mode=ReadWrite;Pooling=False";
     }
 
     public async Task<DbConnection> OpenAsync(CancellationToken cancellationToken)

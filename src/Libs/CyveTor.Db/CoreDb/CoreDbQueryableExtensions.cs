@@ -195,7 +195,7 @@ namespace CyveTor.Db.CoreDb
       };
 
       await queryable.ExecuteNonQueryAsync(
-        commandText: commandText,
+        sql: commandText,
         parameters: dbQueryParameters,
         cancellationToken: cancellationToken
       ).ConfigureAwait(false);
@@ -213,7 +213,7 @@ namespace CyveTor.Db.CoreDb
       };
 
       await queryable.ExecuteNonQueryAsync(
-        commandText: commandText,
+        sql: commandText,
         parameters: dbQueryParameters,
         cancellationToken: cancellationToken
       ).ConfigureAwait(false);

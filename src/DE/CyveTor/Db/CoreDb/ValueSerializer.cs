@@ -38,13 +38,13 @@ public static class ValueSerializer
         return JsonConvert.DeserializeObject<EntityValues>(Encoding.UTF8.GetString(unzippedValue), JsonSerializerSettings);
     }
 
-    public static byte[] SerializeChanges(ChangeDto[] changes)
+    public static byte[] SerializeChanges(this ChangeDto[] changes)
     {
         var json = JsonConvert.SerializeObject(changes);
         return Zip(Encoding.UTF8.GetBytes(json));
     }
 
-    public static ChangeDto[] DeserializeChanges(byte[] value)
+    public static ChangeDto[] DeserializeChanges(this byte[] value)
     {
         var unzippedValue = Unzip(value);
         return JsonConvert.DeserializeObject<ChangeDto[]>(Encoding.UTF8.GetString(unzippedValue), JsonSerializerSettings);
