@@ -1,0 +1,1 @@
+create table Document (DocumentType nvarchar(50) not null, Id nvarchar(400) not null, [key] nvarchar(max) null, IndexValue nvarchar(max) null, Owner nvarchar(max) null, UpdatedUtcTime datetime not null, Timestamp nvarchar(50) not null, Content nvarchar(max) not null, primary key (DocumentType, Id))

@@ -1,0 +1,1 @@
+create table Sequence (Name nvarchar(450) not null primary key, Value int not null)

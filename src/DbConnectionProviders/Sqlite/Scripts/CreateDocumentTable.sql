@@ -1,0 +1,1 @@
+create table Document (DocumentType text not null, Id text not null, [key] text null, IndexValue text null, Owner text null, UpdatedUtcTime datetime not null, Timestamp text not null, Content text not null, primary key (DocumentType, Id))

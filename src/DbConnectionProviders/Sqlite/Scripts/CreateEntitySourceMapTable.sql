@@ -1,0 +1,1 @@
+create table {TableName} (EntityId int not null primary key, SourceKey text not null)

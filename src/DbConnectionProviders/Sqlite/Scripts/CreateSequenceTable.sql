@@ -1,0 +1,1 @@
+create table Sequence (Name text not null primary key, Value int not null)
