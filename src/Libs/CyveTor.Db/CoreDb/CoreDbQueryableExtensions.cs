@@ -154,7 +154,7 @@ namespace CyveTor.Db.CoreDb
     public static (int? MaxSequence, int? ChangeId) GetChangeRowsMaxLastSequenceWithChangeId(this DbQueryable queryable, string changeLogKey)
     {
       var tableName = "Cl_Ch_" + ValidateChangeLogKey(changeLogKey);
-      var sql = $"select Max(LastSequence), ContentId from {tableName}";
+      var sql = $"select LastSequence, ContentId from {tableName} where LastSequence = (select Max(LastSequence) from {tableName})";
 
       return queryable.EnumerateValues(sql).Select(r => (r[0].AsNullableInt32(), r[1].AsNullableInt32())).FirstOrDefault();
     }

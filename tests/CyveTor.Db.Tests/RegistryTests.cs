@@ -1,0 +1,45 @@
+using CyveTor.Db.CoreDb;
+using CyveTor.Db.Database;
+
+namespace CyveTor.Db.Tests;
+
+public class RegistryTests
+{
+    [Theory, InlineData("sqlite"), InlineData("postgresql")]
+    public async Task RegistryGivesLatestVersionAndLock(string provider)
+    {
+        using var connection = await (await TestDatabase.CreateCoreDbAsync(provider)).OpenAsync(default);
+        await connection.InsertRegistryEntryAsync("Database/Timeline/Version/1.0", "created");
+        await connection.InsertRegistryEntryAsync("Database/Timeline/Version/1.2", "upgraded");
+        await connection.InsertRegistryEntryAsync("Database/Timeline/Lock", "{\"ProcessId\":5,\"ProcessName\":\"Server\"}");
+        await connection.InsertRegistryEntryAsync("Settings/Theme", null);
+
+        var entries = connection.AsQueryable().GetDatabaseRegistryEntries(default).ToArray();
+
+        Assert.Equal(4, entries.Length);
+        var entry = entries.Single(e => e.Key == "Settings/Theme");
+        Assert.Equal((null, new RandomSequence(3, 12345), TestDatabase.UpdatedUtcTime, DateTimeKind.Utc), (entry.Value, entry.Timestamp, entry.UpdatedUtcTime, entry.UpdatedUtcTime.Kind));
+        var version = entries.GetLatestVersion("timeline");
+        Assert.Equal(("Timeline", new Version(1, 2), "upgraded"), (version.Name, version.Version, version.Details));
+        Assert.Null(entries.GetLatestVersion("Document"));
+        Assert.Equal(5, entries.GetDatabaseLock("Timeline").ProcessId);
+        Assert.Null(entries.GetDatabaseLock("Document"));
+    }
+
+    [Theory, InlineData("sqlite"), InlineData("postgresql")]
+    public async Task SequenceIsInsertedUpdatedAndDeleted(string provider)
+    {
+        using var connection = await (await TestDatabase.CreateCoreDbAsync(provider)).OpenAsync(default);
+        var queryable = connection.AsQueryable();
+
+        await queryable.SetSequenceAsync("a", 1, default);
+        await queryable.SetSequenceAsync("a", 2, default);
+        await queryable.SetSequenceAsync("b", 5, default);
+
+        Assert.Equal(["a=2", "b=5"], queryable.GetDatabaseSequenceEntries(default).Select(s => s.Name + "=" + s.Value).Order());
+
+        await queryable.DeleteSequenceAsync("a", default);
+
+        Assert.Equal("b", queryable.GetDatabaseSequenceEntries(default).Single().Name);
+    }
+}
