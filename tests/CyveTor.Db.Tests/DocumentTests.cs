@@ -43,6 +43,10 @@ public class DocumentTests
         Assert.Throws<ArgumentException>(() => queryable.GetChangeLogKey(null, null, default));
         Assert.Throws<InvalidOperationException>(() => queryable.GetChangeLogKey("tl", "other", default));
         Assert.Throws<InvalidOperationException>(() => queryable.GetChangeLogKey("missing", null, default));
+
+        await connection.InsertDocumentAsync("Timeline", "plain", "{\"name\":\"Work\",\"publicChangeLog\":{\"changeLogKey\":\"log\"}}");
+        var refusal = Assert.Throws<InvalidOperationException>(() => queryable.GetChangeLogKey("plain", "foreign", default));
+        Assert.Equal("Timeline 'plain' does not contain change log 'foreign'.", refusal.Message);
     }
 
     [Theory, InlineData("sqlite"), InlineData("postgresql")]

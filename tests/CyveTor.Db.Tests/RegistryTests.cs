@@ -35,11 +35,12 @@ public class RegistryTests
         await queryable.SetSequenceAsync("a", 1, default);
         await queryable.SetSequenceAsync("a", 2, default);
         await queryable.SetSequenceAsync("b", 5, default);
+        await queryable.CreateSequenceAsync("Timeline/Content/x/Id", 4, default);
 
-        Assert.Equal(["a=2", "b=5"], queryable.GetDatabaseSequenceEntries(default).Select(s => s.Name + "=" + s.Value).Order());
+        Assert.Equal(["Timeline/Content/x/Id=4", "a=2", "b=5"], queryable.GetDatabaseSequenceEntries(default).Select(s => s.Name + "=" + s.Value).Order(StringComparer.Ordinal));
 
         await queryable.DeleteSequenceAsync("a", default);
 
-        Assert.Equal("b", queryable.GetDatabaseSequenceEntries(default).Single().Name);
+        Assert.Equal(["Timeline/Content/x/Id", "b"], queryable.GetDatabaseSequenceEntries(default).Select(s => s.Name).Order(StringComparer.Ordinal));
     }
 }

@@ -264,7 +264,7 @@ namespace CyveTor.Db.CoreDb
 
     public static async Task CreateSequenceAsync(this DbQueryable queryable, string key, int value, CancellationToken cancellationToken)
     {
-      var commandText = $"update Sequence set Value = @Value  where Name = @Name";
+      var commandText = $"insert into Sequence (Name, Value) values (@Name, @Value)";
 
       var dbQueryParameters = new DbQueryParameter[]
       {
@@ -632,7 +632,7 @@ namespace CyveTor.Db.CoreDb
       if (changeLogKey != null
         && timeline.PublicChangeLog.ChangeLogKey != changeLogKey
         && timeline.PrivateChangeLog?.ChangeLogKey != changeLogKey
-        && timeline.UndoChangeLogs?.All(cl => cl.ChangeLogKey != changeLogKey) == true)
+        && timeline.UndoChangeLogs?.All(cl => cl.ChangeLogKey != changeLogKey) != false)
         throw new InvalidOperationException($"Timeline '{timelineKey}' does not contain change log '{changeLogKey}'.");
 
       return changeLogKey ?? timeline.PublicChangeLog.ChangeLogKey;
