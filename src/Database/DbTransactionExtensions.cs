@@ -82,7 +82,7 @@ public static class DbTransactionExtensions
             {
                 await transaction.ExecuteNonQueryAsync(command, cancellationToken).ConfigureAwait(false);
             }
-            catch
+            catch when (!cancellationToken.IsCancellationRequested)
             {
                 if (!ignoreErrors)
                 {

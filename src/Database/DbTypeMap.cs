@@ -36,6 +36,6 @@ public static class DbTypeMap
     /// <returns></returns>
     public static DbType? GetDbType(this Type? type)
     {
-        return type is not null ? TypeMap[type] : null;
+        return type is not null && TypeMap.TryGetValue(type, out var dbType) ? dbType : null;
     }
 }

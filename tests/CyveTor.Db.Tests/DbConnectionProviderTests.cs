@@ -19,6 +19,7 @@ public class DbConnectionProviderTests
         {
             using var connection = await provider.OpenAsync(default);
             Assert.Equal(1, (await connection.ExecuteScalarAsync("select 1", [], default)).AsInt32());
+            Assert.Equal(1.5, (await connection.ExecuteScalarAsync("select @Value", [DbQueryParameter.Create("Value", 1.5m)], default)).AsDouble());
         }
     }
 

@@ -38,6 +38,21 @@ public class MigrationTests
         Assert.Equal(rows, ReadAll(back));
     }
 
+    [Fact]
+    public async Task SmallintColumnMovesBetweenPostgreSqlDatabases()
+    {
+        var source = await TestDatabase.CreateAsync("postgresql");
+        using (var connection = await source.OpenAsync(default))
+        {
+            await connection.ExecuteScriptAsync("create table Cl_Sm_log (EntityId smallint not null primary key, SourceKey text not null)\ngo\ninsert into Cl_Sm_log values (5, 'key')", default);
+        }
+        var target = await TestDatabase.CreateAsync("postgresql");
+
+        await CopyAsync(source, target);
+
+        Assert.Equal(["entityid=5|sourcekey=key"], ReadAll(target)["cl_sm_log"]);
+    }
+
     private static async Task CopyAsync(IDbConnectionProvider source, IDbConnectionProvider target)
     {
         var sourceProvider = (IDbMigrationSourceProvider)source;

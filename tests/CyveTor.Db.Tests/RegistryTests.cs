@@ -3,6 +3,7 @@ using CyveTor.Db.Database;
 
 namespace CyveTor.Db.Tests;
 
+[Collection(nameof(RegistryTests))]
 public class RegistryTests
 {
     [Theory, InlineData("sqlite"), InlineData("postgresql")]
@@ -13,10 +14,11 @@ public class RegistryTests
         await connection.InsertRegistryEntryAsync("Database/Timeline/Version/1.2", "upgraded");
         await connection.InsertRegistryEntryAsync("Database/Timeline/Lock", "{\"ProcessId\":5,\"ProcessName\":\"Server\"}");
         await connection.InsertRegistryEntryAsync("Settings/Theme", null);
+        await connection.InsertRegistryEntryAsync("Database/TimelineArchive/Version/2.0", "other");
 
         var entries = connection.AsQueryable().GetDatabaseRegistryEntries(default).ToArray();
 
-        Assert.Equal(4, entries.Length);
+        Assert.Equal(5, entries.Length);
         var entry = entries.Single(e => e.Key == "Settings/Theme");
         Assert.Equal((null, new RandomSequence(3, 12345), TestDatabase.UpdatedUtcTime, DateTimeKind.Utc), (entry.Value, entry.Timestamp, entry.UpdatedUtcTime, entry.UpdatedUtcTime.Kind));
         var version = entries.GetLatestVersion("timeline");
@@ -24,6 +26,25 @@ public class RegistryTests
         Assert.Null(entries.GetLatestVersion("Document"));
         Assert.Equal(5, entries.GetDatabaseLock("Timeline").ProcessId);
         Assert.Null(entries.GetDatabaseLock("Document"));
+    }
+
+    [Fact]
+    public async Task SqliteTimeWithAnOffsetIsReadAsUtc()
+    {
+        using var connection = await (await TestDatabase.CreateCoreDbAsync("sqlite")).OpenAsync(default);
+        await connection.ExecuteNonQueryAsync("insert into Registry values ('Settings/Theme', null, '3,1', '2026-08-01T12:20:30.123+02:00')", [], default);
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "America/New_York");
+        TimeZoneInfo.ClearCachedData();
+        try
+        {
+            Assert.Equal(TestDatabase.UpdatedUtcTime, connection.AsQueryable().GetDatabaseRegistryEntries(default).Single().UpdatedUtcTime);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TZ", zone);
+            TimeZoneInfo.ClearCachedData();
+        }
     }
 
     [Theory, InlineData("sqlite"), InlineData("postgresql")]
@@ -44,3 +65,7 @@ public class RegistryTests
         Assert.Equal(["Timeline/Content/x/Id", "b"], queryable.GetDatabaseSequenceEntries(default).Select(s => s.Name).Order(StringComparer.Ordinal));
     }
 }
+
+/// <summary>Runs the registry tests alone: one of them changes the local time zone.</summary>
+[CollectionDefinition(nameof(RegistryTests), DisableParallelization = true)]
+public class RegistryTestsCollection;

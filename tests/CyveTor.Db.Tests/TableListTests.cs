@@ -16,6 +16,7 @@ public class TableListTests
 
         connectionProvider = await TestDatabase.CreateCoreDbAsync(provider, "log");
         using var coreDbConnection = await connectionProvider.OpenAsync(default);
+        await coreDbConnection.ExecuteNonQueryAsync("create view Cl_Ch_view as select * from Cl_Ch_log", [], default);
         var tables = connectionProvider.ReadTableList(coreDbConnection);
 
         Assert.Equal(6, tables.Count);

@@ -9,7 +9,7 @@ namespace CyveTor.Db.CoreDb
         public static DatabaseVersionRow GetLatestVersion(this DatabaseRegistryEntry[] entries, string databaseName)
         {
             return entries
-                .Where(x => x.Key.StartsWith("Database/" + databaseName, StringComparison.OrdinalIgnoreCase))
+                .Where(x => x.Key.StartsWith("Database/" + databaseName + "/", StringComparison.OrdinalIgnoreCase))
                 .Select(DatabaseRegistryEntry.CreateVersionRow)
                 .Where(x => x != null)
                 .OrderByDescending(x => x.Version)

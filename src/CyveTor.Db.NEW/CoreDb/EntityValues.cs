@@ -160,7 +160,7 @@ namespace CyveTor.Db.CoreDb
         {
             if (value == null || value is T)
             {
-                return (T)value;
+                return value == null ? default : (T)value;
             }
 
             if (typeof(T) == typeof(byte[]) && value is string)

@@ -102,7 +102,7 @@ public static class DbConnectionProvider
         {
             return (providerResolved, null, connectionString);
         }
-        else if (providerResolved != "sqlite")
+        else if (!providerResolved.EqualsIgnoringCase("sqlite"))
         {
             throw new InvalidOperationException("Connection string not found in settings file '" + settingsPath + "'.");
         }

@@ -124,7 +124,7 @@ public static class ObjectExtensions
         var dateTime = value switch
         {
             DateTime variableValue => variableValue,
-            string stringValue => DateTime.Parse(stringValue, CultureInfo.InvariantCulture),
+            string stringValue => DateTime.Parse(stringValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal),
             _ => Convert.ToDateTime(value)
         };
 

@@ -48,7 +48,7 @@ public class MsSqlDbConnectionProvider : IDbConnectionProvider, IDbMigrationSour
     public string[] ReadTableList(DbTransaction transaction)
     {
         return transaction.EnumerateValues(
-            "select table_name from information_schema.tables where table_type <> 'view'").Select(r => r[0] as string).ToArray()!;
+            "select table_name from information_schema.tables where table_type <> 'VIEW'").Select(r => r[0] as string).ToArray()!;
     }
 
     public TableColumn[] ReadTableColumns(DbTransaction transaction, string tableName)

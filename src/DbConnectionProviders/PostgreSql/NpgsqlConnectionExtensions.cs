@@ -30,7 +30,7 @@ public static class NpgsqlConnectionExtensions
     {
         if (value is null || value == DBNull.Value)
             return @"\N";
-        else if (value is byte or int or long)
+        else if (value is byte or short or int or long)
             return value.ToString()!;
         else if (value is DateTime d)
             return d.ToString("o");

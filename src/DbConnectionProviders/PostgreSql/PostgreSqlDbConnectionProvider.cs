@@ -41,7 +41,7 @@ public class PostgreSqlDbConnectionProvider : IDbConnectionProvider, IDbMigratio
 
     public string[] ReadTableList(DbTransaction transaction)
     {
-        return transaction.EnumerateValues("select table_name from information_schema.tables where table_schema='public' and table_type <> 'view'").Select(r => r[0] as string).ToArray()!;
+        return transaction.EnumerateValues("select table_name from information_schema.tables where table_schema='public' and table_type <> 'VIEW'").Select(r => r[0] as string).ToArray()!;
     }
 
     public string CreateChangeLogChangeTableScript(string tableName, out string createdTableName)
