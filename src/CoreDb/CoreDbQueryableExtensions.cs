@@ -244,14 +244,14 @@ namespace CyveTor.Db.CoreDb
       await queryable.ExecuteNonQueryAsync(commandText, dbQueryParameters, cancellationToken).ConfigureAwait(false);
     }
 
-    public static async Task SetSequenceAsync(this DbQueryable queryable, string key, int contentId, CancellationToken cancellationToken)
+    public static async Task SetSequenceAsync(this DbQueryable queryable, string key, int value, CancellationToken cancellationToken)
     {
       var commandText = $"update Sequence set Value = @Value where Name = @Name";
 
       var dbQueryParameters = new DbQueryParameter[]
       {
         DbQueryParameter.Create<string>("Name", key, ParameterDirection.Input),
-        DbQueryParameter.Create<int>("Value", contentId, ParameterDirection.Input),
+        DbQueryParameter.Create<int>("Value", value, ParameterDirection.Input),
       };
 
       var result = await queryable.ExecuteNonQueryAsync(commandText, dbQueryParameters, cancellationToken).ConfigureAwait(false);

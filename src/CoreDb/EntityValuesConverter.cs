@@ -71,7 +71,7 @@ namespace CyveTor.Db.CoreDb
 
         private object ReadObject(JsonReader reader, bool first)
         {
-            Dictionary<string, object> expandoObject = new Dictionary<string, object>();
+            Dictionary<string, object> values = new Dictionary<string, object>();
 
             while (reader.Read())
             {
@@ -87,17 +87,17 @@ namespace CyveTor.Db.CoreDb
 
                         object v = ReadValue(reader, first: false);
 
-                        expandoObject[propertyName] = v;
+                        values[propertyName] = v;
 
                         break;
                     case JsonToken.EndObject:
                         if (first)
                         {
-                            return new EntityValues(expandoObject);
+                            return new EntityValues(values);
                         }
                         else
                         {
-                            return new System.Collections.ObjectModel.ReadOnlyDictionary<string, object>(expandoObject);
+                            return new System.Collections.ObjectModel.ReadOnlyDictionary<string, object>(values);
                         }
                     case JsonToken.Comment:
                         break;

@@ -56,7 +56,7 @@ public static class ObjectExtensions
 
     public static byte AsByte(this object value)
     {
-        return value is byte varioableValue ? varioableValue : Convert.ToByte(value);
+        return value is byte variableValue ? variableValue : Convert.ToByte(value);
     }
 
     public static byte? AsNullableByte(this object? value)

@@ -59,12 +59,12 @@ public class MsSqlDbConnectionProvider : IDbConnectionProvider, IDbMigrationSour
     public IEnumerable<object[]> ReadTableValues(DbTransaction transaction, string tableName, TableColumn[] tableColumns)
     {
         var rows = transaction.EnumerateValues($"select {string.Join(",", tableColumns.Select(x => "[" + x.Name + "]"))} from {tableName}").ToArray();
-        return rows.Select(rows => rows.Select((rowValue, i) => ConnectionProviderHelper.GetValueAsDotNetType(tableColumns[i], rowValue)).ToArray()).ToArray();
+        return rows.Select(row => row.Select((rowValue, i) => ConnectionProviderHelper.GetValueAsDotNetType(tableColumns[i], rowValue)).ToArray()).ToArray();
     }
 
-    private Type GetDotNetNativeType(string sqliteType)
+    private Type GetDotNetNativeType(string msSqlType)
     {
-        return DotNetNativeTypes.GetValueOrDefault(sqliteType) ?? throw new ArgumentOutOfRangeException(sqliteType);
+        return DotNetNativeTypes.GetValueOrDefault(msSqlType) ?? throw new ArgumentOutOfRangeException(msSqlType);
     }
 
     public string CreateChangeLogChangeTableScript(string tableName, out string targetTableName)

@@ -92,12 +92,12 @@ public class PostgreSqlDbConnectionProvider : IDbConnectionProvider, IDbMigratio
     public IEnumerable<object[]> ReadTableValues(DbTransaction transaction, string tableName, TableColumn[] tableColumns)
     {
         var rows = transaction.EnumerateValues($"select {string.Join(",", tableColumns.Select(x => "\"" + x.Name + "\""))} from {tableName}").ToArray();
-        return rows.Select(rows => rows.Select((rowValue, i) => ConnectionProviderHelper.GetValueAsDotNetType(tableColumns[i], rowValue)).ToArray()).ToArray();
+        return rows.Select(row => row.Select((rowValue, i) => ConnectionProviderHelper.GetValueAsDotNetType(tableColumns[i], rowValue)).ToArray()).ToArray();
     }
 
-    private Type GetDotNetNativeType(string sqliteType)
+    private Type GetDotNetNativeType(string postgreSqlType)
     {
-        return DotNetNativeTypes.GetValueOrDefault(sqliteType) ?? throw new ArgumentOutOfRangeException(sqliteType);
+        return DotNetNativeTypes.GetValueOrDefault(postgreSqlType) ?? throw new ArgumentOutOfRangeException(postgreSqlType);
     }
 
     public Task InsertRowsAsync(DbTransaction transaction, string tableName, TableColumn[] columns, object?[][] rows, CancellationToken cancellationToken)

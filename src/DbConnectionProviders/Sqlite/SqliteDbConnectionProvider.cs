@@ -92,7 +92,7 @@ public class SqliteDbConnectionProvider : IDbConnectionProvider, IDbMigrationSou
 
     public IEnumerable<object?[]> ReadTableValues(DbTransaction transaction, string tableName, TableColumn[] tableColumns)
     {
-        return transaction.EnumerateValues($"select {string.Join(",", tableColumns.Select(x => "[" + x.Name + "]"))} from {tableName}").Select(rows => rows.Select((rowValue, i) => tableColumns[i].GetValueAsDotNetType(rowValue)).ToArray()).ToArray();
+        return transaction.EnumerateValues($"select {string.Join(",", tableColumns.Select(x => "[" + x.Name + "]"))} from {tableName}").Select(row => row.Select((rowValue, i) => tableColumns[i].GetValueAsDotNetType(rowValue)).ToArray()).ToArray();
     }
 
     // https://learn.microsoft.com/en-us/dotnet/standard/data/sqlite/types
