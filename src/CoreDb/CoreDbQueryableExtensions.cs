@@ -297,9 +297,7 @@ namespace CyveTor.Db.CoreDb
         DbQueryParameter.Create("Id", changeLogKey, ParameterDirection.Input),
       };
 
-      var content = queryable.EnumerateValues(query, dbQueryParameters).Select(r => r[0].AsString()).FirstOrDefault();
-
-      return content;
+      return queryable.EnumerateValues(query, dbQueryParameters).Select(r => r[0].AsString()).FirstOrDefault();
     }
 
     public static byte[]? GetContent(this DbQueryable queryable, string changeLogKey, int contentId, CancellationToken cancellationToken)
@@ -312,9 +310,7 @@ namespace CyveTor.Db.CoreDb
         DbQueryParameter.Create("ContentId", contentId, ParameterDirection.Input),
       };
 
-      var content = queryable.EnumerateValues(query, dbQueryParameters).Select(r => r[0].AsByteArray()).FirstOrDefault();
-
-      return content;
+      return queryable.EnumerateValues(query, dbQueryParameters).Select(r => r[0].AsByteArray()).FirstOrDefault();
     }
 
     public static IEnumerable<ContentRow> GetContentRows(this DbQueryable queryable, string changeLogKey, int fromContentId, int toContentId, CancellationToken cancellationToken)

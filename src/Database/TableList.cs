@@ -22,7 +22,7 @@ public class TableList
 
     private readonly Dictionary<string, TableType> _tableNamesWithTypes;
 
-    public void AssertSourceDatabase(CoreDb.DatabaseRegistryEntry[] databaseRegistryEntries, bool assertLock)
+    public void AssertSourceDatabase(DatabaseRegistryEntry[] databaseRegistryEntries, bool assertLock)
     {
         var registryTableName = AssertTable(TableType.Registry);
         var sequenceTableName = AssertTable(TableType.Sequence);

@@ -61,7 +61,7 @@ public static class ObjectExtensions
 
     public static byte? AsNullableByte(this object? value)
     {
-        return value.IsNull() ? null : (byte?) value.AsByte();
+        return value.IsNull() ? null : value.AsByte();
     }
 
     public static int AsInt32(this object value)
@@ -71,7 +71,7 @@ public static class ObjectExtensions
 
     public static int? AsNullableInt32(this object? value)
     {
-        return value.IsNull() ? null : (int?) value.AsInt32();
+        return value.IsNull() ? null : value.AsInt32();
     }
 
     public static short AsInt16(this object value)
@@ -81,7 +81,7 @@ public static class ObjectExtensions
 
     public static short? AsNullableInt16(this object? value)
     {
-        return value.IsNull() ? null : (short?) value.AsInt16();
+        return value.IsNull() ? null : value.AsInt16();
     }
 
     public static long AsInt64(this object value)
@@ -91,7 +91,7 @@ public static class ObjectExtensions
 
     public static long? AsNullableInt64(this object? value)
     {
-        return value.IsNull() ? null : (long?) value.AsInt64();
+        return value.IsNull() ? null : value.AsInt64();
     }
 
     public static double AsDouble(this object value)
@@ -101,7 +101,7 @@ public static class ObjectExtensions
 
     public static double? AsNullableDouble(this object? value)
     {
-        return value.IsNull() ? null : (double?) value.AsDouble();
+        return value.IsNull() ? null : value.AsDouble();
     }
 
     public static DateTime AsDateTime(this object value)
@@ -116,7 +116,7 @@ public static class ObjectExtensions
 
     public static DateTime? AsNullableDateTime(this object? value)
     {
-        return value.IsNull() ? null : (DateTime?) value.AsDateTime();
+        return value.IsNull() ? null : value.AsDateTime();
     }
 
     public static DateTime AsUtcDateTime(this object value)
@@ -133,7 +133,7 @@ public static class ObjectExtensions
 
     public static DateTime? AsNullableUtcDateTime(this object? value)
     {
-        return value.IsNull() ? null : (DateTime?) value.AsUtcDateTime();
+        return value.IsNull() ? null : value.AsUtcDateTime();
     }
 
     public static bool AsBoolean(this object value)
@@ -143,7 +143,7 @@ public static class ObjectExtensions
 
     public static bool? AsNullableBoolean(this object? value)
     {
-        return value.IsNull() ? null : (bool?) value.AsBoolean();
+        return value.IsNull() ? null : value.AsBoolean();
     }
 
     public static string? AsString(this object? value, IFormatProvider? formatProvider = null)
